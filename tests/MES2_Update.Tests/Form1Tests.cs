@@ -1,0 +1,131 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace MES2_Update.Tests
+{
+    // 每個測試建立一個代表 PC 的資料夾（Mono 上 "D:\\MES2\" 是其中的一個資料夾名稱）與更新檔資料夾
+    public class Form1Tests : IDisposable
+    {
+        const string strLocal = "D:\\\\MES2\\";
+        readonly string strRoot = Path.Combine(Path.GetTempPath(), "MES2_Update.Tests", Guid.NewGuid().ToString("N"));
+        readonly string strPC;
+        readonly string strRelease;
+
+        public Form1Tests()
+        {
+            strPC = Directory.CreateDirectory(Path.Combine(strRoot, "pc")).FullName;
+            strRelease = Directory.CreateDirectory(Path.Combine(strRoot, "release")).FullName;
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(strRoot, true);
+        }
+
+        string Write(string strDir, string strName, DateTime dtWrite)
+        {
+            string strFile = Path.Combine(strDir, strName);
+            Directory.CreateDirectory(Path.GetDirectoryName(strFile));
+            File.WriteAllText(strFile, strDir);
+            File.SetLastWriteTime(strFile, dtWrite);
+            return strFile;
+        }
+
+        string PC(string strName)
+        {
+            return Path.Combine(strPC, strName);
+        }
+
+        // 複製程式到 PC 資料夾並執行，期間按 Enter 關閉訊息視窗
+        void Run(string strReleaseURL_5)
+        {
+            string strBin = AppDomain.CurrentDomain.BaseDirectory;
+            File.Copy(Path.Combine(strBin, "MES2_Update.exe"), PC("MES2_Update.exe"));
+            File.Copy(Path.Combine(strBin, "Microsoft.VisualBasic.dll"), PC("Microsoft.VisualBasic.dll"));
+            File.WriteAllText(PC("MES2_Update.exe.config"), File.ReadAllText(Path.Combine(strBin, "MES2_Update.exe.config"))
+                .Replace("\\\\10.5.1.18\\MES2\\", strReleaseURL_5));
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "MES2_Update.exe");
+            psi.WorkingDirectory = strPC;
+            psi.UseShellExecute = false;
+            using (Process process = Process.Start(psi))
+            {
+                for (int i = 0; i < 120 && !process.WaitForExit(500); i++)
+                {
+                    Process.Start("xdotool", "key Return").WaitForExit();
+                }
+                Assert.True(process.HasExited, "MES2_Update did not end");
+            }
+            File.Delete(PC("MES2_Update.exe"));
+            File.Delete(PC("Microsoft.VisualBasic.dll"));
+            File.Delete(PC("MES2_Update.exe.config"));
+        }
+
+        [Fact]
+        public void Install_CopiesWholeReleaseToMES2()
+        {
+            Directory.CreateDirectory(PC("D:\\"));
+            Write(strRelease, "Sajet MES.exe", DateTime.Now);
+            Write(strRelease, "sub/b.dll", DateTime.Now);
+
+            Run(strRelease);
+
+            Assert.True(File.Exists(PC(strLocal + "/Sajet MES.exe")));
+            Assert.True(File.Exists(PC(strLocal + "/sub/b.dll")));
+        }
+
+        [Fact]
+        public void Install_WithoutDriveD_CreatesNothing()
+        {
+            Write(strRelease, "Sajet MES.exe", DateTime.Now);
+
+            Run(strRelease);
+
+            Assert.Empty(Directory.GetFileSystemEntries(strPC));
+        }
+
+        [Fact]
+        public void Update_CopiesNewerAndMissingFilesAndSubfolders()
+        {
+            Directory.CreateDirectory(PC(strLocal));
+            DateTime dtOld = DateTime.Now.AddDays(-2), dtNew = DateTime.Now.AddDays(-1);
+            Write(strPC, strLocal + "older.txt", dtOld);
+            Write(strRelease, "older.txt", dtNew);
+            Write(strPC, strLocal + "newer.txt", dtNew);
+            Write(strRelease, "newer.txt", dtOld);
+            Write(strRelease, "added.txt", dtOld);
+            Write(strRelease, "sub/b.dll", dtOld);
+
+            Run(strRelease);
+
+            Assert.Equal(strRelease, File.ReadAllText(PC(strLocal + "older.txt")));
+            Assert.Equal(strPC, File.ReadAllText(PC(strLocal + "newer.txt")));
+            Assert.Equal(strRelease, File.ReadAllText(PC(strLocal + "added.txt")));
+            Assert.True(File.Exists(PC(strLocal + "sub/b.dll")));
+        }
+
+        [Fact]
+        public void Update_ReleaseUnreachable_CopiesNothing()
+        {
+            Directory.CreateDirectory(PC(strLocal));
+
+            Run(Path.Combine(strRoot, "missing/"));
+
+            Assert.Equal(new[] { PC(strLocal) }, Directory.GetFileSystemEntries(strPC));
+        }
+
+        [Fact]
+        public void Update_SubfolderBlocked_CopiesNoReleaseFile()
+        {
+            Directory.CreateDirectory(PC(strLocal));
+            Write(strPC, strLocal + "sub", DateTime.Now);
+            Write(strRelease, "sub/b.dll", DateTime.Now);
+            Write(strRelease, "a.txt", DateTime.Now);
+
+            Run(strRelease);
+
+            Assert.False(File.Exists(PC(strLocal + "a.txt")));
+        }
+    }
+}
