@@ -39,16 +39,17 @@ namespace MES2_Update.Tests
         }
 
         // 複製程式到 PC 資料夾並執行，期間按 Enter 關閉訊息視窗
-        void Run(string strReleaseURL_5)
+        void Run(string strReleaseURL_5, string strReleaseURL_100 = null, string strStartCommand = "exec mono MES2_Update.exe")
         {
             string strBin = AppDomain.CurrentDomain.BaseDirectory;
             File.Copy(Path.Combine(strBin, "MES2_Update.exe"), PC("MES2_Update.exe"));
             File.Copy(Path.Combine(strBin, "Microsoft.VisualBasic.dll"), PC("Microsoft.VisualBasic.dll"));
             File.WriteAllText(PC("MES2_Update.exe.config"), File.ReadAllText(Path.Combine(strBin, "MES2_Update.exe.config"))
-                .Replace("\\\\10.5.1.18\\MES2\\", strReleaseURL_5));
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "MES2_Update.exe");
+                .Replace("\\\\10.5.1.18\\MES2\\", strReleaseURL_5).Replace("\\\\10.100.1.18\\MES2\\", strReleaseURL_100 ?? "none"));
+            ProcessStartInfo psi = new ProcessStartInfo("sh", "-c '" + strStartCommand + "'");
             psi.WorkingDirectory = strPC;
             psi.UseShellExecute = false;
+            psi.EnvironmentVariables["PATH"] = Path.GetFullPath(Path.Combine(strBin, "../../../../../stubs")) + ":" + psi.EnvironmentVariables["PATH"];
             using (Process process = Process.Start(psi))
             {
                 for (int i = 0; i < 120 && !process.WaitForExit(500); i++)
@@ -126,6 +127,21 @@ namespace MES2_Update.Tests
             Run(strRelease);
 
             Assert.False(File.Exists(PC(strLocal + "a.txt")));
+        }
+
+        [Fact]
+        public void Network100_LogsOnAndTakesReleaseURL_100()
+        {
+            Directory.CreateDirectory(PC("D:\\"));
+            string strRelease100 = Path.GetDirectoryName(Write(strRoot, "release100/from100.txt", DateTime.Now)) + "/";
+            Write(strRelease, "from5.txt", DateTime.Now);
+
+            Run(strRelease, strRelease100, "unshare -n sh -c \"ip link set lo up; ip addr add 10.100.0.5/32 dev lo; exec mono MES2_Update.exe\"");
+
+            Assert.True(File.Exists(PC(strLocal + "/from100.txt")));
+            Assert.False(File.Exists(PC(strLocal + "/from5.txt")));
+            string[] strLogs = Directory.GetFiles(strPC, "D:\\TORSAVEX\\str_*.txt");
+            Assert.Contains("net use \\\\10.100.1.18", File.ReadAllText(Assert.Single(strLogs)));
         }
     }
 }
