@@ -100,21 +100,30 @@ namespace MES2_Update
                     for (int i = 0; i < strFiles.Length; i++)
                     {
                         strFilename = Path.GetFileName(strFiles[i]);
-                        if (File.Exists(strLocalConfig + strFilename))
+                        try
                         {
-                            dtLast_W = File.GetLastWriteTime(strFiles[i]);
-                            dtLast_L = File.GetLastWriteTime(strLocalConfig + strFilename);
+                            if (File.Exists(strLocalConfig + strFilename))
+                            {
+                                dtLast_W = File.GetLastWriteTime(strFiles[i]);
+                                dtLast_L = File.GetLastWriteTime(strLocalConfig + strFilename);
 
-                            if (dtLast_L < dtLast_W)
+                                if (dtLast_L < dtLast_W)
+                                {
+                                    File.Copy(strFiles[i], strLocalConfig + strFilename, true);
+                                    intUpdateCount += 1;
+                                }
+                            }
+                            else
                             {
                                 File.Copy(strFiles[i], strLocalConfig + strFilename, true);
-                                intUpdateCount += 1;
+                                intNewAdd += 1;
                             }
                         }
-                        else
+                        catch (Exception)
                         {
-                            File.Copy(strFiles[i], strLocalConfig + strFilename, true);
-                            intNewAdd += 1;
+                            MessageBox.Show("SAJET開啟中無法更新，請關閉SAJET，再重新執行！！");
+                            GC.Collect();
+                            Environment.Exit(Environment.ExitCode);
                         }
                     }
                 }
@@ -176,8 +185,17 @@ namespace MES2_Update
             if (dtNet < dtConfig)
             {
                 Computer pcComputer = new Computer();
-                Directory.Delete(strLocalConfig,true);
-                pcComputer.FileSystem.CopyDirectory(strReleaseURL, strLocalConfig, true);
+                try
+                {
+                    Directory.Delete(strLocalConfig,true);
+                    pcComputer.FileSystem.CopyDirectory(strReleaseURL, strLocalConfig, true);
+                }
+                catch (Exception)
+                {
+                    MessageBox.Show("SAJET開啟中無法更新，請關閉SAJET，再重新執行！！");
+                    GC.Collect();
+                    Environment.Exit(Environment.ExitCode);
+                }
                 MessageBox.Show("系統已更新完成!!","系統更新通知");
                 GC.Collect();
                 this.Close();

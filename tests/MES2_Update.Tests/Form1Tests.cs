@@ -38,8 +38,8 @@ namespace MES2_Update.Tests
             return Path.Combine(strPC, strName);
         }
 
-        // 複製程式到 PC 資料夾並執行，期間按 Enter 關閉訊息視窗
-        void Run(string strReleaseURL_5, string strReleaseURL_100 = null, string strStartCommand = "exec mono MES2_Update.exe")
+        // 複製程式到 PC 資料夾並執行，期間按 Enter 關閉訊息視窗，傳回程式印出的內容
+        string Run(string strReleaseURL_5, string strReleaseURL_100 = null, string strStartCommand = "exec mono MES2_Update.exe")
         {
             string strBin = AppDomain.CurrentDomain.BaseDirectory;
             File.Copy(Path.Combine(strBin, "MES2_Update.exe"), PC("MES2_Update.exe"));
@@ -49,18 +49,23 @@ namespace MES2_Update.Tests
             ProcessStartInfo psi = new ProcessStartInfo("sh", "-c '" + strStartCommand + "'");
             psi.WorkingDirectory = strPC;
             psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
             psi.EnvironmentVariables["PATH"] = Path.GetFullPath(Path.Combine(strBin, "../../../../../stubs")) + ":" + psi.EnvironmentVariables["PATH"];
+            string strOutput;
             using (Process process = Process.Start(psi))
             {
+                var output = process.StandardOutput.ReadToEndAsync();
                 for (int i = 0; i < 120 && !process.WaitForExit(500); i++)
                 {
                     Process.Start("xdotool", "key Return").WaitForExit();
                 }
                 Assert.True(process.HasExited, "MES2_Update did not end");
+                strOutput = output.Result;
             }
             File.Delete(PC("MES2_Update.exe"));
             File.Delete(PC("Microsoft.VisualBasic.dll"));
             File.Delete(PC("MES2_Update.exe.config"));
+            return strOutput;
         }
 
         [Fact]
@@ -104,6 +109,24 @@ namespace MES2_Update.Tests
             Assert.Equal(strPC, File.ReadAllText(PC(strLocal + "newer.txt")));
             Assert.Equal(strRelease, File.ReadAllText(PC(strLocal + "added.txt")));
             Assert.True(File.Exists(PC(strLocal + "sub/b.dll")));
+        }
+
+        [Fact]
+        public void Update_SajetRunning_AsksToCloseItInsteadOfCrashing()
+        {
+            // 以執行中的程式代表開啟中的 SAJET：Linux 不允許寫入執行中的執行檔
+            string strSajet = PC(strLocal + "Sajet MES.exe");
+            Directory.CreateDirectory(PC(strLocal));
+            File.Copy("/bin/sleep", strSajet);
+            File.SetLastWriteTime(strSajet, DateTime.Now.AddDays(-1));
+            Write(strRelease, "Sajet MES.exe", DateTime.Now);
+
+            using (Process sajet = Process.Start("sh", "-c 'exec \"$0\" 60' '" + strSajet + "'"))
+            {
+                string strOutput = Run(strRelease);
+                sajet.Kill();
+                Assert.DoesNotContain("Exception", strOutput);
+            }
         }
 
         [Fact]
