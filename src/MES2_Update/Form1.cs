@@ -220,7 +220,15 @@ namespace MES2_Update
             process.StandardInput.WriteLine(Command);
             process.StandardInput.WriteLine("exit");
             ResultEnd = process.StandardOutput.ReadToEnd();
-            File.WriteAllText("D:\\TORSAVEX\\str_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".txt", ResultEnd);
+            try
+            {
+                Directory.CreateDirectory("D:\\TORSAVEX");
+                File.WriteAllText("D:\\TORSAVEX\\str_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".txt", ResultEnd);
+            }
+            catch (IOException)
+            {
+                //無法寫入紀錄時略過，繼續更新
+            }
             process.WaitForExit();
 
             process.Close();
