@@ -163,21 +163,23 @@ namespace MES2_Update
         {
             DateTime dtConfig = new DateTime();
             DateTime dtNet = new DateTime();
-            StreamReader sr = new StreamReader(strReleaseURL + "Config.ini");
-            while (sr.Peek() > -1)
+            using (StreamReader sr = new StreamReader(strReleaseURL + "Config.ini"))
             {
-                dtConfig = DateTime.Parse(sr.ReadLine());
+                while (sr.Peek() > -1)
+                {
+                    dtConfig = DateTime.Parse(sr.ReadLine());
+                }
             }
-            sr.Close();
 
             if (File.Exists(strLocalConfig + "Config.ini"))
             {
-                sr = new StreamReader(strLocalConfig + "Config.ini");
-                while (sr.Peek() > -1)
+                using (StreamReader sr = new StreamReader(strLocalConfig + "Config.ini"))
                 {
-                    dtNet = DateTime.Parse(sr.ReadLine());
+                    while (sr.Peek() > -1)
+                    {
+                        dtNet = DateTime.Parse(sr.ReadLine());
+                    }
                 }
-                sr.Close();
             }
             else
                 dtNet = DateTime.Parse("2000/01/01 07:30:00");
