@@ -203,11 +203,10 @@ namespace MES2_Update
                 this.Close();
             }
         }
-        public static void SendCommand(String str_)
+        public static void SendCommand(String command)
         {
             Process process = new Process();
             string ResultEnd = null;
-            String Command = str_;
 
             //指定啟動進程是需要使用的應用程序
             process.StartInfo.FileName = "cmd.exe" ;
@@ -219,7 +218,7 @@ namespace MES2_Update
             process.StartInfo.RedirectStandardError = true;
             //啟動進程（執行）
             process.Start();
-            process.StandardInput.WriteLine(Command);
+            process.StandardInput.WriteLine(command);
             process.StandardInput.WriteLine("exit");
             ResultEnd = process.StandardOutput.ReadToEnd();
             try
